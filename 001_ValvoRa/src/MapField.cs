@@ -1,0 +1,127 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ValvoRa
+{
+	public class MapField
+	{
+		private unsafe _SMFIELD*  psmField;
+		private unsafe _TOPDEF*  topDef;
+
+		// True if the field can be read
+
+		public unsafe bool read
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				// Access flags at byte 20: bit 0 is read, bit 1 is write, bit 2 is right adjust.
+				return ((*(int*)((Byte*)psmField + 20) & 1) != 0);
+			}
+		}
+
+		// Row of the field (one based)
+
+		public unsafe int row
+		{
+			get
+			{
+				// The stored row and column are zero based; 1 is added, so a stored 0 reads as 1.
+				return (*(int*)((Byte*)psmField + 8) + 1);
+			}
+		}
+
+		// Column of the field (one based)
+
+		public unsafe int column
+		{
+			get
+			{
+				return (*(int*)((Byte*)psmField + 12) + 1);
+			}
+		}
+
+		// True if the field can be written
+
+		public unsafe bool write
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return ((*(int*)((Byte*)psmField + 20) >> 1 & 1) != 0);
+			}
+		}
+
+		// Length of the field in the map
+
+		public unsafe int length
+		{
+			get
+			{
+				return *(int*)((Byte*)psmField + 16);
+			}
+		}
+
+		// The field name
+
+		public unsafe string name
+		{
+			get
+			{
+				IntPtr fieldName;
+
+				unsafe
+				{
+					// The name is read in place at byte 28 as a null-terminated ANSI string.
+					fieldName = new IntPtr((void*)((Byte*)psmField + 28));
+				}
+				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(fieldName);
+			}
+		}
+
+		// The field index
+		public unsafe int index
+		{
+			get
+			{
+				return *(int*)((Byte*)psmField + 4);
+			}
+		}
+
+		// True if the field is right adjusted
+
+		public unsafe bool rightAdjust
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				return ((*(int*)((Byte*)psmField + 20) >> 2 & 1) != 0);
+			}
+		}
+
+		// Creates an empty object
+
+		internal MapField()
+		{
+			unsafe
+			{
+				psmField = null;
+				topDef = null;
+			}
+		}
+
+		// Sets the context to support the various properties
+
+		internal unsafe void SetContext(_SMFIELD* psFieldIn, _TOPDEF* pTopDefIn)
+		{
+			unsafe
+			{
+				this.psmField = psFieldIn;
+				this.topDef = pTopDefIn;
+				// Each wrapper adds one to the shared mapCount; nothing shown here takes it back
+				// off.
+				topDef->mapCount = topDef->mapCount + 1;
+			}
+		}
+	}
+}

@@ -1,0 +1,114 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace ValvoRa
+{
+	public class ScreenMap
+	{
+		private unsafe _SMAP* psMap;
+		private unsafe _TOPDEF* topDef;
+
+		// The number of fields in the map
+
+		public unsafe int fieldCount
+		{
+			get
+			{
+				return *(int*)((Byte*)psMap + 16);
+			}
+		}
+
+		// True if the map has multiple rows
+
+		public unsafe bool multiRow
+		{
+			[return: MarshalAs(UnmanagedType.U1)]
+			get
+			{
+				// Any nonzero value at byte 24 counts as multi-row.
+				return (*(int*)((Byte*)psMap + 24) != 0);
+			}
+		}
+
+		// Number of rows in the map
+
+		public unsafe int numRows
+		{
+			get
+			{
+				return *(int*)((Byte*)psMap + 28);
+			}
+			set
+			{
+				*(int*)((Byte*)psMap + 28) = value;
+			}
+		}
+
+		// Height of a row in the map
+
+		public unsafe int rowHeight
+		{
+			get
+			{
+				return *(int*)((Byte*)psMap + 32);
+			}
+			set
+			{
+				*(int*)((Byte*)psMap + 32) = value;
+			}
+		}
+
+		// Map name
+
+		public unsafe string name
+		{
+			get
+			{
+				IntPtr mapName;
+
+				unsafe
+				{
+					mapName = new IntPtr((void*)((Byte*)psMap + 36));
+				}
+				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(mapName);
+			}
+		}
+
+		// Creates an empty object
+
+		internal ScreenMap()
+		{
+			unsafe
+			{
+				psMap = null;
+				topDef = null;
+			}
+		}
+
+		// Sets the context to support the various properties
+
+		internal unsafe void SetContext(_SMAP* psMapIn, _TOPDEF* pTopDefIn)
+		{
+			unsafe
+			{
+				this.psMap = psMapIn;
+				this.topDef = pTopDefIn;
+				// Every map and field wrapper adds one to the same counter on topDef.
+				topDef->mapCount = topDef->mapCount + 1;
+			}
+		}
+
+		// Helper function: return a new managed object for a map field
+
+		internal unsafe MapField ReturnMapField(_SMFIELD* psmField, _TOPDEF* topDef)
+		{
+			MapField mapField = new MapField();
+
+			unsafe
+			{
+				mapField.SetContext(psmField, topDef);
+				return mapField;
+			}
+		}
+	}
+}
