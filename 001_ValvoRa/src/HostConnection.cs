@@ -205,10 +205,11 @@ namespace ValvoRa
         {
             get
             {
-                // This property is read-only. MyPool is only ever set inside the class, and it
-                // stays null after construction.
+                // Set by the caller before a pooled connect; connect sets it to the pool of the
+                // session it linked.
                 return (MyPool);
             }
+            set { MyPool = value; }
         }
         string MyPool;
 
@@ -325,7 +326,6 @@ namespace ValvoRa
             semScreenReady = new RawEvent();
             semHostEvent = new RawEvent();
             semDeltaMutex = new System.Threading.Mutex();
-            semDeltaMutex.Close();
             recordingSet = false;
         }
 
@@ -476,7 +476,7 @@ namespace ValvoRa
         /// <summary>
         /// The unknownChar property hold a single-character substitute for unknown characters - in the range 00 - FF.
         /// </summary>
-        public unsafe string unknownChar { set { IntPtr aChar = Marshal.StringToHGlobalAnsi(value); sbyte* aCh_utf8 = (sbyte*)aChar.ToPointer(); _unknownChar = *aCh_utf8; Marshal.FreeHGlobal(aChar); } }
+        public unsafe string unknownChar { set { IntPtr aChar = Marshal.StringToHGlobalAnsi(value); sbyte* aCh_utf8 = (sbyte*)aChar.ToPointer(); Module.unknownChar = _unknownChar = *aCh_utf8; Marshal.FreeHGlobal(aChar); } }
 
         /// <summary>
         /// The traceActive property to set or get the detail tracing for a session. This

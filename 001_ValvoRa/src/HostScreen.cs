@@ -86,7 +86,7 @@ namespace ValvoRa
 
 				tmp = (sbyte*)hname.ToPointer();
 				// The lookup is limited to screens of the owning connection's appID.
-				hold = Module.FindScreen(0, tmp, this.pOwner.appID);
+				hold = Module.FindScreen(null, tmp, this.pOwner.appID);
 
 				System.Runtime.InteropServices.Marshal.FreeHGlobal(hname);
 			}
@@ -108,9 +108,9 @@ namespace ValvoRa
             HostScreenField field;
             uint fieldIndex;
 
-			// Only states 1 and 2 are active; anything else, including the 0 left at the end,
-			// returns null until the state is reset.
-			if (enumState < 1 || enumState > 2)
+			// Only state 2 is active: state 1 means the walk has wrapped round to its start, and
+			// it and the 0 left at the end return null until the state is reset.
+			if (enumState != 2)
 				return null;
 
 			// Moves past the last field returned, so that field is not found again.

@@ -40,13 +40,10 @@ namespace ValvoRa
 				if (fWraps != 0)
 				{
 					// For a wrapping field, the first pass runs to the end of the screen, e.g. pos
-					// 1900 on a 1920 screen gives 21 cells. fieldLength is overwritten with that
-					// count.
+					// 1900 on a 1920 screen gives 21 cells.
 					len = 1 - pos + screenSize;
-					fieldLength = len;
-					// The wrapped pass repeats this count from the screen start, so fieldLength
-					// only counts the first part.
-					vWrap = len;
+					// The wrapped pass reads the rest of the field from the screen start.
+					vWrap = fieldLength - len;
 				}
 				else
 					len = fieldLength;
@@ -224,6 +221,18 @@ namespace ValvoRa
 			{
 				return fieldLength;
 			}
+		}
+
+		// Internal -- sets up the field over its cells of the screen
+
+		internal unsafe void SetContext(_WHCONTEXT* pWHContextIn, int index, int length)
+		{
+			pWHContext = pWHContextIn;
+			pScreen = (_SCNCHAR*)(pWHContext->pNetReturnBuffer + 10324);
+			screenSize = pWHContext->pSession->nRows * pWHContext->pSession->nCols;
+			pos = index + 1;
+			fieldLength = length;
+			fWraps = (index + length > screenSize) ? 1 : 0;
 		}
 
 		// Creates an empty object.  The only thing it does is set

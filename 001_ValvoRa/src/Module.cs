@@ -1,4 +1,5 @@
 using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
 using System.Security;
 
 /// <summary>
@@ -6,7 +7,7 @@ using System.Security;
 /// body, so each call crosses into unmanaged code and works on raw pointers; callers own the
 /// lifetime of every buffer they pass.
 /// </summary>
-internal unsafe class Module
+internal unsafe partial class Module
 {
     /// <summary>
     /// MethodImplOptions.Unmanaged with PreserveSig binds each member to a native function of the
@@ -15,7 +16,7 @@ internal unsafe class Module
     /// unmanaged-code permission on every call, so any managed caller of these members can reach
     /// native code without that check.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int GetVersionExA(_OSVERSIONINFOA* lpVersionInformation);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -24,7 +25,7 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void CoUninitialize();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int ConnectTermService();
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -36,7 +37,7 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void InitScreenDefs();
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void InitTrace();
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -50,22 +51,22 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int CoInitialize(void* pvReserved);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* GetHLRCText(ushort ErrorNum);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int strcmp(sbyte* @string1, sbyte* @string2);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int ErrorLog(sbyte* pszText, sbyte* pszFunction);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* printWorker(_WHCONTEXT* hwh, int append, int hllib);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern uint strlen(sbyte* str);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int GetAppID(sbyte* AppID);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -83,10 +84,10 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void* GetPrintBuffer(int append, void** pBuffPtr);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int LinkCaller(_CALLCTL* pcallctl, _CALLER* pcaller);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int UnlinkCaller(_CALLER* pcaller);
 
     /// <summary>
@@ -132,7 +133,7 @@ internal unsafe class Module
     /// clear the context the caller holds. Re-read the context after each call instead of keeping a
     /// copy from before it.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern ushort HLSendKey(_WHCONTEXT** hwh, sbyte* sz, ushort* pwstatus, ushort wInternalOnly);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -148,7 +149,7 @@ internal unsafe class Module
     /// strncpy does not null-terminate when the source is at least count bytes long, so the caller
     /// must write the terminator itself.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* strncpy(sbyte* strDest, sbyte* strSource, uint count);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -164,7 +165,7 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int HostISession(sbyte* host);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern sbyte* strchr(sbyte* @string, int c);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -200,10 +201,10 @@ internal unsafe class Module
     /// malloc and free bind the native heap. Memory from one must be released only through the
     /// other, never through a managed or Windows allocator.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void* malloc(uint size);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(CRT), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void free(void* pv);
 
     /// <summary>
@@ -219,10 +220,10 @@ internal unsafe class Module
         ushort* lpWideCharStr /* wide-character buffer */,
         int cchWideChar /* size of buffer */);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SCN* getCurrentScn(_WHCONTEXT* hwh);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SCN* FindScreen(_LINKCTL* plink, sbyte* name, int mainconnect);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -252,13 +253,13 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int toupper(int c);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int SetTextPadded(_SESSION* pses, sbyte* sz, sbyte pad, int r, int c, int l);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern ushort HLCopyStringToField(_WHCONTEXT** m, sbyte* sz, ushort* l, ushort x);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int SetFieldMapped(_WHCONTEXT* hwh, _SMFIELD* f, sbyte* sz, int press);
 
     /// <summary>
@@ -266,20 +267,20 @@ internal unsafe class Module
     /// Overload resolution picks between them by the type of the third argument, so passing a
     /// literal 0 selects the int form.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine, EntryPoint = "MapFindErrorCode"), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void MapFindError(_WHCONTEXT* hwh, sbyte* pszMap, int rc, sbyte* pszIn);
 
     /// <summary>
     /// FindField and findScreenMap each have an int overload and an sbyte* name overload. A null
     /// sbyte* picks the name form, so cast explicitly whenever the argument type is in doubt.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine, EntryPoint = "FindFieldIndex"), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SMFIELD* FindField(_SMAP* pmap, int type);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void MapFindError(_WHCONTEXT* hwh, sbyte* pszMap, sbyte* pszField, sbyte* pszIn);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SMFIELD* FindField(_SMAP* pmap, sbyte* name);
 
     /// <summary>
@@ -287,7 +288,7 @@ internal unsafe class Module
     /// is sbyte*. The length bounds the buffer, so pass the real allocated size rather than a
     /// string length.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int GetFieldMapped(_WHCONTEXT* hwh, _SMFIELD* f, byte* psz, int l, int press);
 
     /// <summary>
@@ -295,10 +296,10 @@ internal unsafe class Module
     /// Output goes into pszOut, bounded by nszOut, so any change made to one should be matched in
     /// the other.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int GenMapToXML(_WHCONTEXT* hwh, _SMAP* pm, int frcOldPos, byte* sz, sbyte* pszOut, int nszOut);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int GenMapToJSON(_WHCONTEXT* hwh, _SMAP* pm, int frcOldPos, byte* sz, sbyte* pszOut, int nszOut);
 
     /// <summary>
@@ -312,7 +313,7 @@ internal unsafe class Module
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int SquirtArea(_SESSION* pses, byte** psz, int frow, int fcol, int r, int c);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern ushort HLStartHostNotification(_WHCONTEXT** m, sbyte* szCall, ushort* wpstatus, ushort wInternalOnly);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
@@ -334,21 +335,21 @@ internal unsafe class Module
     /// FormatFindMapError has the same two-form split as MapFindError, one taking a field name and
     /// one a numeric code.
     /// </summary>
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void FormatFindMapError(sbyte* pszMap, _SCN* pScn, sbyte* pszField, sbyte* pszIn);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SMAP* findScreenMap(_SDEF* pSDef, sbyte* szName);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine, EntryPoint = "FormatFindMapErrorCode"), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern void FormatFindMapError(sbyte* pszMap, _SCN* pScn, int rc, sbyte* pszIn);
 
     [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SMAP* findScreenMap(_SDEF* pSDef, int type);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern _SCN* getCurrentMapScn(_WHCONTEXT* hwh);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
+    [DllImport(Engine), MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig), SuppressUnmanagedCodeSecurity]
     public static extern int LoadGroup(sbyte* pszFile, _TOPDEF* pdef, int maxdef, sbyte* pszGroup, int append);
 }

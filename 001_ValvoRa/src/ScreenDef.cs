@@ -60,6 +60,23 @@ namespace ValvoRa {
 			}
 		}
 
+		// Internal -- sets up the definition's properties
+		internal unsafe void SetContext(_SCN* pScnIn) {
+			pScn = pScnIn;
+		}
+
+		// The screen's id, for the waits by name
+		internal unsafe int screenID {
+			get { return pScn->screenID; }
+		}
+
+		// The screen's map of an index from 0 to mapCount - 1, else null
+		public unsafe ScreenMap getMap(int index) {
+			if (index < 0 || index >= mapCount)
+				return null;
+			return ReturnScnMap(pScn->pSMap + index, pScn->pTopDef);
+		}
+
 		// Helper function: return a new managed object for a screen map
 
 		private unsafe ScreenMap ReturnScnMap(_SMAP* pMap, _TOPDEF* topDef) {

@@ -17,7 +17,7 @@ namespace ValvoRa
         /// parse errors to be displayed with a message box error when default properties are set 
         /// appropriately.
         /// </summary>
-        public void load(string fileName, [MarshalAs(UnmanagedType.U1)] bool monitorChanges) { load(fileName, true, false); }
+        public void load(string fileName, [MarshalAs(UnmanagedType.U1)] bool monitorChanges) { load(fileName, monitorChanges, false); }
         /// <summary>
         /// The single-argument form loads with monitorChanges set to true.
         /// </summary>
@@ -64,7 +64,7 @@ namespace ValvoRa
                 // group 0 is used.
                 appid = 0;
             }
-            p = Module.FindScreen((IntPtr)0, name1, appid);
+            p = Module.FindScreen(null, name1, appid);
             // The buffer is freed only after FindScreen, because name1 points into it.
             Marshal.FreeHGlobal(temp);
             // A screen that is not found returns null and raises no exception.

@@ -98,6 +98,14 @@ namespace ValvoRa
 			}
 		}
 
+		// The map's field of an index from 0 to fieldCount - 1, else null
+		public unsafe MapField getField(int index)
+		{
+			if (index < 0 || index >= fieldCount)
+				return null;
+			return ReturnMapField(psMap->pFields + index, topDef);
+		}
+
 		// Helper function: return a new managed object for a map field
 
 		internal unsafe MapField ReturnMapField(_SMFIELD* psmField, _TOPDEF* topDef)
