@@ -230,14 +230,14 @@ static int field_flags(const char *list, unsigned char *attr, unsigned char *ent
 /* every cell belongs to the field of the attribute cell before it (wrapping at the screen end) */
 static void spread_attributes(HSCREEN *s)
 {
-    int i, k, last = -1;
+    int i, k, start, last = -1;
     for (i = CELLS - 1; i >= 0 && last < 0; i--)
         if (s->cell[i][1] & 1)
             last = i;
     if (last < 0)
         return;
-    for (k = 1; k <= CELLS; k++) {
-        i = (last + k) % CELLS;
+    for (start = last, k = 1; k <= CELLS; k++) {
+        i = (start + k) % CELLS;
         if (s->cell[i][1] & 1)
             last = i;
         else {
@@ -569,9 +569,10 @@ static int link_session(_CALLCTL *ctl, _CALLER *caller)
             if (sessions[i].e.state == 3 && !strcmp(key, ctl->szKey))
                 s = &sessions[i];
         }
-        if (!s)
+        if (!s && !ctl->szPool[0] && !ctl->szHost[0])
             return 15;
-    } else if (ctl->szPool[0]) {
+    }
+    if (!s && ctl->szPool[0]) {
         for (i = 0; i < sia.nPools; i++)
             if (!strcmp(sia.pools[i].szName, ctl->szPool))
                 p = i;
@@ -588,7 +589,7 @@ static int link_session(_CALLCTL *ctl, _CALLER *caller)
             s = new_session(sia.pools[p].nHost, p);
             created = 1;
         }
-    } else {
+    } else if (!s) {
         for (i = 0; i < nhosts; i++)
             if (!strcmp(hosts[i].name, ctl->szHost) && hosts[i].port == ctl->nPort)
                 h = i;
