@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using Privitec.SessionManager;
+using ValvoRa;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Privitec.Tests
+{
+    // A SessionManager subclass as an application writes one; its hooks note their calls.
+    class Manager : SessionManager.SessionManager
+    {
+        public static readonly List<string> Calls = new List<string>();
+        public static KeepAlive KeepAlive;
+
+        // points the engine stand-in at the tests' settings before the service is first checked
+        public static HostConnection Counter()
+        {
+            Environment.SetEnvironmentVariable("SCREENENGINE_SETTINGS", Path.Combine(Path.GetDirectoryName(typeof(Manager).Assembly.Location), "test.settings"));
+            return new HostConnection();
+        }
+
+        public Manager(string pool, int retrySeconds, bool expand = false) : base(pool, retrySeconds, expand) { }
+        public Manager(string sessionKey) : base(sessionKey) { }
+
+        static void Note(string call) { lock (Calls) Calls.Add(call); }
+        public override void NewSession(HostConnection oHost) { Note("new " + oHost.sessionPool); }
+        public override void SessionPreRelease(HostConnection oHost) { Note("release " + oHost.sessionPool); }
+        public override void SessionPreStop(HostConnection oHost) { Note("stop " + oHost.sessionPool); }
+
+        public override PoolInfo PoolInfoFactory(string name, int maxAllocSessions, int minAvailableSessions, int timeoutMinutes, string hostName)
+        {
+            if (timeoutMinutes == 0)
+                return base.PoolInfoFactory(name, maxAllocSessions, minAvailableSessions, timeoutMinutes, hostName);
+            return KeepAlive = new KeepAlive(name, maxAllocSessions, minAvailableSessions, timeoutMinutes, hostName);
+        }
+
+        public static int Count(string call) { lock (Calls) return Calls.FindAll(c => c == call).Count; }
+    }
+
+    class KeepAlive : PoolInfo
+    {
+        public int Poked;
+        public string Freed;
+
+        public KeepAlive(string name, int max, int min, int timeout, string host) : base(name, max, min, timeout, host) { }
+        public override void PokeSession(HostConnection oHost) { Poked++; }
+        public override void FreeHeldSession(string sessionKey, TimeSpan age) { Freed = sessionKey + (age > TimeSpan.Zero ? " aged" : ""); }
+    }
+
+    class Reducer : PoolReducer
+    {
+        public override IFSCPoolReduction GetSession() { return new Manager("PR", 0); }
+    }
+
+    public class SessionManagerTests
+    {
+        static readonly HostConnection counts = Manager.Counter();
+
+        static void Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 200 && !condition(); i++)
+                Thread.Sleep(20);
+            Assert.True(condition());
+        }
+
+        static void Idle(string pool, int idle, int alloc)
+        {
+            Eventually(() => counts.poolGetAllocCount(pool) == alloc && counts.poolGetAllocCount(pool) - counts.poolGetActiveCount(pool) == idle);
+        }
+
+        [Fact]
+        public void ConnectsAPooledSessionAndExpandsThePool()
+        {
+            int before = Manager.Count("new PE");
+            var manager = new Manager("PE", 1, true);
+            Assert.Null(manager.ConnectError);
+            Assert.True(manager.HostConnection.connected);
+            Assert.StartsWith("DEMO HOST SIGN ON", manager.HostScreen.nextEnumField().value);
+            Idle("PE", 2, 3);
+            Assert.Equal(before + 3, Manager.Count("new PE"));
+            var reused = new Manager("PE", 1);
+            Assert.False(reused.HostConnection.newSession);
+            Assert.Equal(before + 3, Manager.Count("new PE"));
+            Assert.Contains("unknown pool", new Manager("NOSUCH", 0).ConnectError);
+            var full = new Manager("PF", 0);
+            Assert.Null(full.ConnectError);
+            Assert.Contains("pool is at its maximum", new Manager("PF", 0).ConnectError);
+            full.Stop();
+            manager.Stop();
+            reused.Stop();
+        }
+
+        [Fact]
+        public void ReleaseHandsTheSessionBackIdleOrStopsWhenOverTheMaximum()
+        {
+            var first = new Manager("PA", 1);
+            Assert.True(first.Release());
+            Eventually(() => !first.HostConnection.connected);
+            Assert.Equal(1, Manager.Count("release PA"));
+            var m1 = new Manager("PA", 1);
+            var m2 = new Manager("PA", 1);
+            var extra1 = new HostConnection { sessionPool = "PA", sessionOptions = "newsession:yes" };
+            var extra2 = new HostConnection { sessionPool = "PA", sessionOptions = "newsession:yes" };
+            extra1.connect();
+            extra2.connect();
+            extra1.disconnect("release");
+            extra2.disconnect("release");
+            Idle("PA", 2, 4);
+            m1.Release();
+            Idle("PA", 1, 2);
+            m2.Stop();
+            Idle("PA", 1, 1);
+        }
+
+        [Fact]
+        public void ReservedSessionIsReattachedByItsKey()
+        {
+            var manager = new Manager("PV", 1);
+            string key = manager.Reserve();
+            Assert.True(PoolInfo.heldSessionKeys.ContainsKey(key));
+            Assert.False(manager.HostConnection.connected);
+            var back = new Manager(key);
+            Assert.Null(back.ConnectError);
+            Assert.Equal(key, back.HostConnection.sessionKey);
+            Assert.Equal("PV", back.HostConnection.sessionPool);
+            Assert.False(PoolInfo.heldSessionKeys.ContainsKey(key));
+            Assert.NotNull(new Manager("99999").ConnectError);
+            back.Stop();
+            Eventually(() => !back.HostConnection.connected);
+        }
+
+        [Fact]
+        public void StopEndsTheSessionAfterItsHook()
+        {
+            int stops = Manager.Count("stop PR");
+            var manager = new Manager("PR", 1);
+            manager.Stop();
+            Eventually(() => !manager.HostConnection.connected);
+            Assert.Equal(stops + 1, Manager.Count("stop PR"));
+            Assert.Equal(0, counts.poolGetAllocCount("PR"));
+        }
+
+        [Fact]
+        public void ShutdownStopsTheIdleSessionsAndRefusesLaterManagers()
+        {
+            var a = new Manager("PS", 1);
+            var b = new Manager("PS", 1);
+            a.Release();
+            b.Release();
+            Idle("PS", 2, 2);
+            var shutdown = new Manager("PS", -1);
+            Assert.Null(shutdown.ConnectError);
+            Assert.Null(shutdown.HostConnection);
+            Assert.Equal(0, counts.poolGetAllocCount("PS"));
+            Assert.Equal(2, Manager.Count("stop PS"));
+            Assert.Equal("Cannot connect to pooled session PS: system is shutting-down", new Manager("PS", 1).ConnectError);
+        }
+
+        [Fact]
+        public void ReducerStopsIdleSessionsByItsAlgorithm()
+        {
+            var managers = new[] { new Manager("PR", 1), new Manager("PR", 1), new Manager("PR", 1), new Manager("PR", 1) };
+            foreach (var manager in managers)
+                manager.Release();
+            Idle("PR", 4, 4);
+            Assert.Equal(3, new Reducer().Reduce("PR", ReductionAlgorithms.HalveAvailable));
+            Idle("PR", 1, 1);
+            Assert.Equal(1, new Reducer().Reduce("PR", ReductionAlgorithms.Basic));
+            Idle("PR", 0, 0);
+            Assert.Equal(0, new Reducer().Reduce("PR", ReductionAlgorithms.Basic));
+        }
+
+        [Fact]
+        public void KeepAlivePokesIdleSessionsAndHandsOnHeldKeysEachRound()
+        {
+            var held = new Manager("PK", 1);
+            var idle = new Manager("PK", 1);
+            string key = held.Reserve();
+            idle.Release();
+            Idle("PK", 2, 2);
+            try
+            {
+                for (int i = 0; i < 75 && Manager.KeepAlive.Poked == 0; i++)
+                    Thread.Sleep(1000);
+                Assert.Equal(1, Manager.KeepAlive.Poked);
+                Assert.Equal(key + " aged", Manager.KeepAlive.Freed);
+                Idle("PK", 2, 2);
+            }
+            finally
+            {
+                Manager.KeepAlive.pokeThread.Abort();
+                PoolInfo.FreeHeldSessionKey(key);
+            }
+        }
+    }
+}
