@@ -877,16 +877,18 @@ int SetTextPadded(_SESSION *pses, const char *sz, char pad, int r, int c, int l)
 
 int GetAppID(const char *app)
 {
-    int i;
+    int i, id = -1;
     const char *p = app;
     while (*p && isdigit((unsigned char)*p))
         p++;
     if (*app && !*p)
         return atoi(app);
-    for (i = 0; i < napps; i++)
+    pthread_mutex_lock(&lock);
+    for (i = 0; i < napps && id < 0; i++)
         if (!strcmp(apps[i].name, app))
-            return apps[i].id;
-    return -1;
+            id = apps[i].id;
+    pthread_mutex_unlock(&lock);
+    return id;
 }
 
 static int parse_defs(FILE *f, _TOPDEF *pdef, int maxdef, _SCN ***out, int *nout)

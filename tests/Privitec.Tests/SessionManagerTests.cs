@@ -184,7 +184,7 @@ namespace Privitec.Tests
             Idle("PK", 2, 2);
             try
             {
-                for (int i = 0; i < 75 && Manager.KeepAlive.Poked == 0; i++)
+                for (int i = 0; i < 75 && Manager.KeepAlive.Freed == null; i++)
                     Thread.Sleep(1000);
                 Assert.Equal(1, Manager.KeepAlive.Poked);
                 Assert.Equal(key + " aged", Manager.KeepAlive.Freed);
