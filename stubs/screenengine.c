@@ -367,13 +367,13 @@ static int read_settings(FILE *f, const char *dir)
     return 0;
 }
 
-int ConnectTermService(void)
+/* the settings are read once; 1 when they can't be read. Called under the lock. */
+static int attach(void)
 {
     char path[512], dir[512], *slash;
     FILE *f;
     int i, rc = 0;
     settings_path(path, sizeof path);
-    pthread_mutex_lock(&lock);
     if (!(f = fopen(path, "r")))
         rc = 1;
     else {
@@ -395,6 +395,14 @@ int ConnectTermService(void)
         }
         fclose(f);
     }
+    return rc;
+}
+
+int ConnectTermService(void)
+{
+    int rc;
+    pthread_mutex_lock(&lock);
+    rc = attach();
     pthread_mutex_unlock(&lock);
     return rc;
 }
@@ -479,6 +487,12 @@ static int is_attr(_SESSION *s, int i)
     return s->e.model[i][1] & 1;
 }
 
+/* the padding mode and character the screen was drawn with */
+static int pad_key(_WHCONTEXT *ctx)
+{
+    return ctx && ctx->fPaddingMode ? 256 | (ctx->chPadding & 255) : 0;
+}
+
 static void render(_SESSION *s)
 {
     _WHCONTEXT *ctx = s->e.ctx;
@@ -494,6 +508,7 @@ static void render(_SESSION *s)
     }
     copyz((char *)s->e.buf + CHARSET_AT, s->e.host >= 0 ? hosts[s->e.host].charset : "", 32);
     s->e.ef = ef;
+    s->e.pad = pad_key(ctx);
 }
 
 static void show(_SESSION *s, int scr)
@@ -510,13 +525,14 @@ static void show(_SESSION *s, int scr)
     render(s);
 }
 
-/* the host's pending answer lands when due; a changed extended-attribute mode is rendered anew */
+/* the host's pending answer lands when due; a changed extended-attribute or padding mode is
+   rendered anew */
 static void pump(_SESSION *s)
 {
     if (s->fLocked && now_ms() >= s->e.due) {
         s->fLocked = 0;
         show(s, s->e.pending);
-    } else if (s->e.ctx && s->e.ef != s->e.ctx->EFprocess)
+    } else if (s->e.ctx && (s->e.ef != s->e.ctx->EFprocess || s->e.pad != pad_key(s->e.ctx)))
         render(s);
 }
 
@@ -832,9 +848,9 @@ unsigned short HLSendKey(_WHCONTEXT **hwh, const char *sz, unsigned short *pwsta
     return (unsigned short)rc;
 }
 
-/* szCall "on" or "off" turns host notification for the context on or off. *wpstatus: bit 0 the
-   host changed the screen since the last call (cleared unless internal), bit 1 the host's answer
-   is still pending, bit 2 notification is off */
+/* szCall "on" or "off" turns host notification for the context on or off ("on" while it is on
+   keeps a change not yet seen). *wpstatus: bit 0 the host changed the screen since the last call
+   (cleared unless internal), bit 1 the host's answer is still pending, bit 2 notification is off */
 unsigned short HLStartHostNotification(_WHCONTEXT **m, const char *szCall, unsigned short *wpstatus, unsigned short internal)
 {
     _SESSION *s;
@@ -845,7 +861,7 @@ unsigned short HLStartHostNotification(_WHCONTEXT **m, const char *szCall, unsig
         return 1;
     }
     ctx = *m;
-    if (szCall && !strcmp(szCall, "on"))
+    if (szCall && !strcmp(szCall, "on") && !ctx->fNotify)
         ctx->fNotify = 1, ctx->fChanged = 0;
     else if (szCall && !strcmp(szCall, "off"))
         ctx->fNotify = ctx->fChanged = 0;
@@ -961,22 +977,28 @@ static int nloads;
 static int load_all(void)
 {
     _SCN **loaded = NULL;
-    int i, n = 0, rc = 0;
+    int i, n = 0, rc = 0, nsaved = napps;
+    char saved[sizeof apps];
     FILE *f;
+    memcpy(saved, apps, sizeof apps);
     napps = 0;
     for (i = 0; i < nloads && !rc; i++) {
         struct stat st;
         int before = n;
-        if (!(f = fopen(loads[i].path, "r")))
-            return -1;
+        if (!(f = fopen(loads[i].path, "r"))) {
+            rc = -1;
+            break;
+        }
         if (!fstat(fileno(f), &st))
             loads[i].mtime = st.st_mtim;
         rc = parse_defs(f, loads[i].pdef, before + loads[i].maxdef, &loaded, &n);
         loads[i].pdef->nScn = n - before;
         fclose(f);
     }
-    if (rc) {
+    if (rc) {  /* the application groups' names go back with the definitions */
         free(loaded);
+        memcpy(apps, saved, sizeof apps);
+        napps = nsaved;
         return rc;
     }
     /* definitions handed out earlier stay valid: they are never freed */
@@ -1007,6 +1029,8 @@ int LoadGroup(const char *pszFile, _TOPDEF *pdef, int maxdef, const char *pszGro
     int nsaved = nloads, rc;
     (void)pszGroup;
     pthread_mutex_lock(&lock);
+    if (!attached)
+        attach();  /* the SCREENS folder */
     memcpy(saved, loads, sizeof saved);
     if (!(append & 1))
         nloads = 0;
@@ -1055,6 +1079,9 @@ static int recognised(_SESSION *s, _SCN *scn)
     return 1;
 }
 
+/* the entry for a live screen that no loaded definition recognises: id 0, no names, no maps */
+static _SCN blank;
+
 static _SCN *current_scn(_WHCONTEXT *hwh)
 {
     _SCN *deflt = NULL;
@@ -1072,7 +1099,7 @@ static _SCN *current_scn(_WHCONTEXT *hwh)
         } else if (recognised(s, defs[i]))
             return defs[i];
     }
-    return deflt;
+    return deflt ? deflt : &blank;
 }
 
 _SCN *getCurrentScn(_WHCONTEXT *hwh)
@@ -1105,10 +1132,14 @@ _SMFIELD *FindField(_SMAP *pmap, const char *name)
     return NULL;
 }
 
+static const char *shown_name(const _SCN *scn)
+{
+    return scn && scn->name[0] ? scn->name : "(not recognised)";
+}
+
 static const char *scn_name(_WHCONTEXT *hwh)
 {
-    _SCN *scn = current_scn(hwh);
-    return scn ? scn->name : "(not recognised)";
+    return shown_name(current_scn(hwh));
 }
 
 void MapFindErrorCode(_WHCONTEXT *hwh, const char *pszMap, int rc, char *pszIn)
@@ -1130,13 +1161,13 @@ void MapFindError(_WHCONTEXT *hwh, const char *pszMap, const char *pszField, cha
 
 void FormatFindMapError(const char *pszMap, _SCN *pScn, const char *pszField, char *pszIn)
 {
-    snprintf(pszIn, 256, "screen %s has no map named %s%s%s", pScn ? pScn->name : "(not recognised)",
+    snprintf(pszIn, 256, "screen %s has no map named %s%s%s", shown_name(pScn),
              pszMap, pszField ? " for field " : "", pszField ? pszField : "");
 }
 
 void FormatFindMapErrorCode(const char *pszMap, _SCN *pScn, int rc, char *pszIn)
 {
-    snprintf(pszIn, 256, "screen %s has no map %s (index %d)", pScn ? pScn->name : "(not recognised)", pszMap, rc);
+    snprintf(pszIn, 256, "screen %s has no map %s (index %d)", shown_name(pScn), pszMap, rc);
 }
 
 /* the field's text at row offset f->row, trimmed when press is set */

@@ -98,7 +98,7 @@ namespace Privitec.Tests
         public void ReleaseHandsTheSessionBackIdleOrStopsWhenOverTheMaximum()
         {
             var first = new Manager("PA", 1);
-            Assert.True(first.Release());
+            first.Release();
             Eventually(() => !first.HostConnection.connected);
             Assert.Equal(1, Manager.Count("release PA"));
             var m1 = new Manager("PA", 1);

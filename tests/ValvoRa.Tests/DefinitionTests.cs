@@ -71,6 +71,10 @@ namespace ValvoRa.Tests
             Assert.Contains("NOPE NOT found", Assert.Throws<SCException>(() => screen.getScreenDef("NOPE")).Message);
             screen.putCommand("[enter][pf7]");
             Assert.Equal("OTHER", screen.getScreenDef().name);
+            File.WriteAllText(Path.Combine(Service.Folder, "menu.defs"), "screen MENU 2 0 - Main menu\nrecog 1 2 MAIN MENU\n");
+            definitions.load("menu.defs");
+            Assert.Equal("", screen.getScreenName());
+            Assert.Equal(0, screen.getScreenID());
         }
 
         [Fact]

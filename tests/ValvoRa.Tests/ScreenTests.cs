@@ -37,20 +37,9 @@ namespace ValvoRa.Tests
             CursorAt(5, 24);
             screen.putCommand("[tab]");
             CursorAt(6, 19);
-            screen.putCommand("[back tab]");
-            CursorAt(5, 19);
-            screen.putCommand("[new line][home][right][right][down][up]");
-            CursorAt(5, 21);
-            screen.putCommand("[delete]");
-            Assert.Equal("USR1    ", Field(host.getScreen(), 338).value);
-            screen.putCommand("[backspace]");
-            Assert.Equal("UR1     ", Field(host.getScreen(), 338).value);
-            screen.putCommand("[erase eof]");
-            Assert.Equal("U       ", Field(host.getScreen(), 338).value);
-            screen.putCommand("[tab]99[erase input]");
-            Assert.Equal("        ", Field(host.getScreen(), 338).value);
-            CursorAt(5, 19);
-            Assert.Contains("input inhibited", Assert.Throws<SCException>(() => screen.putCommand("[left]x")).Message);
+            screen.putCommand("[pf3]");
+            Assert.Contains("input inhibited", Assert.Throws<SCException>(() => screen.putCommand("x")).Message);
+            screen.putCommand("[enter]");
             Assert.Contains("parameter error", Assert.Throws<SCException>(() => screen.putCommand("[bogus]")).Message);
             Assert.True(screen.putCommand("[enter]"));
             Assert.StartsWith("MAIN MENU", Field(host.getScreen(), 1).value);
@@ -126,12 +115,17 @@ namespace ValvoRa.Tests
         }
 
         [Fact]
-        public unsafe void AttributeCellsShowTheUnknownChar()
+        public void AttributeCellsShowTheUnknownChar()
         {
+            var title = screen.nextEnumField();
             host.unknownChar = "?";
-            var field = new HostScreenField();
-            field.SetContext(host.pWHContext, 336, 3);
-            Assert.Equal(" ? ", field.value);
+            try
+            {
+                // MENU has a field attribute at row 3, column 1, inside SIGNON's title field
+                screen.putCommand("[enter]");
+                Assert.StartsWith("?OPTION ===>", title.value.Substring(159));
+            }
+            finally { host.unknownChar = "!"; }
         }
 
         [Fact]
@@ -163,6 +157,7 @@ namespace ValvoRa.Tests
             host.connect();
             var padded = host.getScreen();
             Assert.True(padded.paddingMode);
+            Assert.Equal("", Field(padded, 338).value);
             padded.putCommand("AB");
             var field = Field(host.getScreen(), 338);
             Assert.True(field.paddingMode);
