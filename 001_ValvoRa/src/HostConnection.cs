@@ -366,6 +366,9 @@ namespace ValvoRa
                 throw new SCException(myerr);
             }
 
+            if (Module.pSIA == null)
+                throw new SCException("HostConnection." + from + ": Service was not available at startup");
+
             // ok now do the work
 
             IntPtr poolString = Marshal.StringToHGlobalAnsi(poolName);

@@ -46,16 +46,16 @@ namespace ValvoRa
             sbyte* pc;
 
             // Only the first ':' splits the name. Anything after it, including further colons, is
-            // treated as the screen name.
+            // treated as the application.
             pc = Module.strchr(utf8_name, ':');
             if (pc != (sbyte*)0)
             {
                 *pc = (sbyte)0;
-                // The NUL written at the colon ends the application part. The screen name starts
-                // just after it, so "3:MENU1" gives app "3" and screen "MENU1".
-                name1 = pc + 1;
-                // The text before the colon is resolved by GetAppID, not parsed as a number here.
-                appid = Module.GetAppID(utf8_name);
+                // The NUL written at the colon ends the screen name. The application starts just
+                // after it, so "MENU1:3" gives screen "MENU1" and app "3".
+                name1 = utf8_name;
+                // The text after the colon is resolved by GetAppID, not parsed as a number here.
+                appid = Module.GetAppID(pc + 1);
             }
             else
             {

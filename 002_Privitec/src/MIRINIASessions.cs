@@ -157,58 +157,62 @@ namespace Privitec {
             public PoolConfig(string name, SessionManager sm) {
                 int i=0;
 
-                //find the right PoolInfo in pools[]
-                for (; i < numPools; i++) {
-                    if (pools[i] == null || pools[i].name == null) {
-                        break;
-                    } else if (pools[i].name == name) {
-                        pool = pools[i];
-                        break;
+                // One constructor at a time, so that two first requests for a pool set up a single
+                // PoolInfo, and two new pools don't take the same slot.
+                lock (pools) {
+                    //find the right PoolInfo in pools[]
+                    for (; i < numPools; i++) {
+                        if (pools[i] == null || pools[i].name == null) {
+                            break;
+                        } else if (pools[i].name == name) {
+                            pool = pools[i];
+                            break;
+                        }
                     }
-                }
                 
-                // if user specified a pool name we don't have configured then error out
-                if (i == numPools) {
-                    throw new Exception("PoolConfig object constructor: No Pool named " + name + " is defined in the Application configuration file");
-                } else if (pools[i] == null) {
-                    //grab parameters from Web.Config for n-th pool
-                    AppSettingsReader reader = new AppSettingsReader();
+                    // if user specified a pool name we don't have configured then error out
+                    if (i == numPools) {
+                        throw new Exception("PoolConfig object constructor: No Pool named " + name + " is defined in the Application configuration file");
+                    } else if (pools[i] == null) {
+                        //grab parameters from Web.Config for n-th pool
+                        AppSettingsReader reader = new AppSettingsReader();
 
-                    // Each missing setting falls back to a default: 2 for maxAllocSessions, 0 for
-                    // minAvailSessions, 0 for timeoutMinutes (no keep-alive thread), and an empty
-                    // hostName.
-                    int maxAllocSessions;
-                    try {
-                        maxAllocSessions = (int)reader.GetValue("mirinia.pool." + name + ".maxAllocSessions", typeof(int));
-                    } catch {
-                        maxAllocSessions = 2;
-                    }
+                        // Each missing setting falls back to a default: 2 for maxAllocSessions, 0 for
+                        // minAvailSessions, 0 for timeoutMinutes (no keep-alive thread), and an empty
+                        // hostName.
+                        int maxAllocSessions;
+                        try {
+                            maxAllocSessions = (int)reader.GetValue("mirinia.pool." + name + ".maxAllocSessions", typeof(int));
+                        } catch {
+                            maxAllocSessions = 2;
+                        }
 
-                    int minAvailSessions;
-                    try {
-                        minAvailSessions = (int)reader.GetValue("mirinia.pool." + name + ".minAvailSessions", typeof(int));
-                    } catch {
-                        minAvailSessions = 0;
-                    }
+                        int minAvailSessions;
+                        try {
+                            minAvailSessions = (int)reader.GetValue("mirinia.pool." + name + ".minAvailSessions", typeof(int));
+                        } catch {
+                            minAvailSessions = 0;
+                        }
                     
-                    int timeoutMinutes;
-                    try {
-                        timeoutMinutes = (int)reader.GetValue("mirinia.pool." + name + ".timeoutMinutes", typeof(int));
-                    } catch {
-                        timeoutMinutes = 0;
-                    }
+                        int timeoutMinutes;
+                        try {
+                            timeoutMinutes = (int)reader.GetValue("mirinia.pool." + name + ".timeoutMinutes", typeof(int));
+                        } catch {
+                            timeoutMinutes = 0;
+                        }
 
-                    string hostName;
-                    try {
-                        hostName = (string)reader.GetValue("mirinia.pool." + name + ".hostName", typeof(string));
-                    } catch {
-                        hostName = "";
-                    }
+                        string hostName;
+                        try {
+                            hostName = (string)reader.GetValue("mirinia.pool." + name + ".hostName", typeof(string));
+                        } catch {
+                            hostName = "";
+                        }
 
-                    // The factory is virtual so a subclass can supply a PoolInfo that overrides
-                    // PokeSession and FreeHeldSession.
-                    pools[i] = sm.PoolInfoFactory(name, maxAllocSessions, minAvailSessions, timeoutMinutes, hostName);
-                    pool = pools[i];
+                        // The factory is virtual so a subclass can supply a PoolInfo that overrides
+                        // PokeSession and FreeHeldSession.
+                        pools[i] = sm.PoolInfoFactory(name, maxAllocSessions, minAvailSessions, timeoutMinutes, hostName);
+                        pool = pools[i];
+                    }
                 }
             }
 
@@ -297,10 +301,10 @@ namespace Privitec {
                             // capacity and is not held.
                             localHostConnection.disconnect(DISCONNECT.RELEASE);
                         } catch( Exception e) {
-                            // A failed connect is only logged and the loop tries again, so
-                            // repeated failures keep this thread looping while the counts stay
-                            // unchanged.
+                            // A failed connect is logged and ends the expansion; the next manager
+                            // that finds the pool short of idle sessions starts it again.
                             localHostConnection.logText("MIRINIAPool", "MIRINIA Session Manager EXPAND thread...HostConnection Exception: " + e.Message);
+                            break;
                         }
                     }
                 } else if (action == "stop") {
@@ -344,7 +348,10 @@ namespace Privitec {
                         localHostConnection.disconnect(DISCONNECT.STOP);
                 
                     } catch( Exception e ) {
+                        // A failed connect ends the shrink; the next release or stop over the
+                        // maximum starts it again.
                         localHostConnection.logText("MIRINIAPool", "MIRINIA Session Manager SHRINK thread...HostConnection Exception: " + e.Message);
+                        break;
                     }
                 }
             }
@@ -353,11 +360,11 @@ namespace Privitec {
         public class PoolInfo {
             /// <summary>
             /// Maps the session key to the time it was reserved. It is shared by all pools and read
-            /// by every keep-alive thread.
+            /// by every keep-alive thread, so its writes are synchronized.
             /// </summary>
             public static Hashtable heldSessionKeys;		//shared global among PoolInfo classes
             static PoolInfo() {
-                heldSessionKeys = new Hashtable();
+                heldSessionKeys = Hashtable.Synchronized(new Hashtable());
             }
             public static void FreeHeldSessionKey(string sessionKey) {
                 // A missing key is ignored, so freeing twice does nothing.
@@ -369,9 +376,10 @@ namespace Privitec {
                 heldSessionKeys[sessionKey] = DateTime.Now;
             }
             public static TimeSpan GetHeldSessionAge(string sessionKey) {
-                DateTime then = (DateTime)heldSessionKeys[sessionKey];
-                // Only an entry stored as DateTime.MinValue yields TimeSpan.MinValue. Any other
-                // entry yields its age.
+                object held = heldSessionKeys[sessionKey];
+                DateTime then = held == null ? DateTime.MinValue : (DateTime)held;
+                // A key no longer held, or an entry stored as DateTime.MinValue, yields
+                // TimeSpan.MinValue. Any other entry yields its age.
                 if (then == DateTime.MinValue)
                     return TimeSpan.MinValue;
                 else
@@ -456,10 +464,13 @@ namespace Privitec {
                     string[] keys;
 
                     if (heldSessionKeys.Count > 0) {
-                        keys = new string[heldSessionKeys.Count];
                         // The keys are copied first because a FreeHeldSession override may remove
-                        // entries from the table while this loop runs.
-                        heldSessionKeys.Keys.CopyTo(keys, 0);	//copy keys safely for bulk removals
+                        // entries from the table while this loop runs; no request thread writes
+                        // to it during the copy.
+                        lock (heldSessionKeys.SyncRoot) {
+                            keys = new string[heldSessionKeys.Count];
+                            heldSessionKeys.Keys.CopyTo(keys, 0);	//copy keys safely for bulk removals
+                        }
                         foreach (string key in keys)
                             FreeHeldSession(key,GetHeldSessionAge(key));
                     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Privitec.SessionManager;
 using ValvoRa;
@@ -33,6 +34,9 @@ namespace Privitec.Tests
 
         public override PoolInfo PoolInfoFactory(string name, int maxAllocSessions, int minAvailableSessions, int timeoutMinutes, string hostName)
         {
+            Note("pool " + name);
+            if (name == "PC")
+                Thread.Sleep(200);
             if (timeoutMinutes == 0)
                 return base.PoolInfoFactory(name, maxAllocSessions, minAvailableSessions, timeoutMinutes, hostName);
             return KeepAlive = new KeepAlive(name, maxAllocSessions, minAvailableSessions, timeoutMinutes, hostName);
@@ -44,11 +48,17 @@ namespace Privitec.Tests
     class KeepAlive : PoolInfo
     {
         public int Poked;
-        public string Freed;
+        public readonly List<string> Freed = new List<string>();
 
         public KeepAlive(string name, int max, int min, int timeout, string host) : base(name, max, min, timeout, host) { }
         public override void PokeSession(HostConnection oHost) { Poked++; }
-        public override void FreeHeldSession(string sessionKey, TimeSpan age) { Freed = sessionKey + (age > TimeSpan.Zero ? " aged" : ""); }
+        // lets every held key go at the first call
+        public override void FreeHeldSession(string sessionKey, TimeSpan age)
+        {
+            Freed.Add(sessionKey + (age > TimeSpan.Zero ? " aged" : ""));
+            foreach (string key in heldSessionKeys.Keys.Cast<string>().ToList())
+                FreeHeldSessionKey(key);
+        }
     }
 
     class Reducer : PoolReducer
@@ -65,6 +75,12 @@ namespace Privitec.Tests
             for (int i = 0; i < 200 && !condition(); i++)
                 Thread.Sleep(20);
             Assert.True(condition());
+        }
+
+        static int Logged(string what)
+        {
+            string log = Path.Combine(Path.GetDirectoryName(typeof(Manager).Assembly.Location), "test-engine.log");
+            return File.Exists(log) ? File.ReadAllLines(log).Count(line => line.Contains(what)) : 0;
         }
 
         static void Idle(string pool, int idle, int alloc)
@@ -92,6 +108,25 @@ namespace Privitec.Tests
             full.Stop();
             manager.Stop();
             reused.Stop();
+
+            // two first requests for a pool at once share one PoolInfo
+            Manager first = null;
+            var other = new Thread(() => first = new Manager("PC", 0));
+            other.Start();
+            var second = new Manager("PC", 0);
+            other.Join();
+            Assert.Equal(1, Manager.Count("pool PC"));
+            first.Stop();
+            second.Stop();
+
+            // an expansion whose connect fails ends (PX's engine maximum of 1 is below the config's 2)
+            int failed = Logged("EXPAND thread");
+            var shortOfIdle = new Manager("PX", 0, true);
+            Assert.Null(shortOfIdle.ConnectError);
+            Eventually(() => Logged("EXPAND thread") > failed);
+            Thread.Sleep(200);
+            Assert.Equal(failed + 1, Logged("EXPAND thread"));
+            shortOfIdle.Stop();
         }
 
         [Fact]
@@ -142,6 +177,18 @@ namespace Privitec.Tests
             Eventually(() => !manager.HostConnection.connected);
             Assert.Equal(stops + 1, Manager.Count("stop PR"));
             Assert.Equal(0, counts.poolGetAllocCount("PR"));
+
+            // a shrink whose connect fails ends: PO's other sessions are reserved and its maximum is reached
+            var over = new[] { new Manager("PO", 0), new Manager("PO", 0), new Manager("PO", 0) };
+            string[] keys = { over[1].Reserve(), over[2].Reserve() };
+            counts.poolSetMaxCount("PO", 2);
+            int failed = Logged("SHRINK thread");
+            over[0].Stop();
+            Eventually(() => Logged("SHRINK thread") > failed);
+            Thread.Sleep(200);
+            Assert.Equal(failed + 1, Logged("SHRINK thread"));
+            foreach (string key in keys)
+                PoolInfo.FreeHeldSessionKey(key);
         }
 
         [Fact]
@@ -178,22 +225,26 @@ namespace Privitec.Tests
         public void KeepAlivePokesIdleSessionsAndHandsOnHeldKeysEachRound()
         {
             var held = new Manager("PK", 1);
+            var held2 = new Manager("PK", 1);
             var idle = new Manager("PK", 1);
-            string key = held.Reserve();
+            string key = held.Reserve(), key2 = held2.Reserve();
             idle.Release();
-            Idle("PK", 2, 2);
+            Idle("PK", 3, 3);
             try
             {
-                for (int i = 0; i < 75 && Manager.KeepAlive.Freed == null; i++)
+                for (int i = 0; i < 75 && Manager.KeepAlive.Freed.Count < 2; i++)
                     Thread.Sleep(1000);
                 Assert.Equal(1, Manager.KeepAlive.Poked);
-                Assert.Equal(key + " aged", Manager.KeepAlive.Freed);
-                Idle("PK", 2, 2);
+                // the first key handed on lets both go, so the second comes with no age
+                Assert.Equal(2, Manager.KeepAlive.Freed.Count);
+                Assert.Single(Manager.KeepAlive.Freed, f => f.EndsWith(" aged"));
+                Idle("PK", 3, 3);
             }
             finally
             {
                 Manager.KeepAlive.pokeThread.Abort();
                 PoolInfo.FreeHeldSessionKey(key);
+                PoolInfo.FreeHeldSessionKey(key2);
             }
         }
     }

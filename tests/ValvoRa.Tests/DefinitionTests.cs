@@ -30,10 +30,10 @@ namespace ValvoRa.Tests
             Assert.Equal("Sign on to the demo host", signon.fullName);
             Assert.Equal(2, signon.mapCount);
             Assert.False(signon.treatAsDefault);
-            Assert.Equal("MENU", definitions.getScreenDef("DEMOAPP:MENU").name);
-            Assert.True(definitions.getScreenDef("0:OTHER").treatAsDefault);
+            Assert.Equal("MENU", definitions.getScreenDef("MENU:DEMOAPP").name);
+            Assert.True(definitions.getScreenDef("OTHER:0").treatAsDefault);
             Assert.Null(definitions.getScreenDef("NOPE"));
-            Assert.Null(definitions.getScreenDef("7:MENU"));
+            Assert.Null(definitions.getScreenDef("MENU:7"));
         }
 
         [Fact]
