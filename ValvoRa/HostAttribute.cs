@@ -27,7 +27,7 @@ namespace ValvoRa
 
 				// Hidden only when both bits of mask 50 (0x32) are set; a single bit still counts
 				// as visible.
-				return (((*((Byte*)(pScreen + attrPos) + 1) & 50) != 50) ? 1 : 0) != 0;
+				return (pScreen[attrPos].attrFlags & 50) != 50;
 			}
 		}
 
@@ -40,7 +40,7 @@ namespace ValvoRa
 			{
 				if (attrPos == -1) return false;
 
-				return (((*((Byte*)(pScreen + attrPos) + 1) & 8) >> 3) != 0);
+				return (((pScreen[attrPos].attrFlags & 8) >> 3) != 0);
 			}
 		}
 
@@ -53,7 +53,7 @@ namespace ValvoRa
 			{
 				if (attrPos == -1) return true;
 
-				return ((~(*((Byte*)(pScreen + attrPos) + 1) >> 7)) & 1) != 0;
+				return ((~(pScreen[attrPos].attrFlags >> 7)) & 1) != 0;
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace ValvoRa
 
 				// Numeric is taken from the third byte of the attribute cell, unlike the other
 				// flags, which use the second byte.
-				return (((*((Byte*)(pScreen + attrPos) + 2) & 32) >> 5) != 0);
+				return (((pScreen[attrPos].entryFlags & 32) >> 5) != 0);
 			}
 		}
 
@@ -81,7 +81,7 @@ namespace ValvoRa
 			{
 				if (attrPos == -1) return false;
 
-				return (((*((Byte*)(pScreen + attrPos) + 1) & 16) >> 4) != 0);
+				return (((pScreen[attrPos].attrFlags & 16) >> 4) != 0);
 			}
 		}
 
@@ -94,7 +94,7 @@ namespace ValvoRa
 			{
 				// Tests the cell at pos itself, not its attribute cell, so this works at position
 				// 0.
-				return ((*((Byte*)(pScreen + pos) + 1) & 1) != 0);
+				return ((pScreen[pos].attrFlags & 1) != 0);
 			}
 		}
 
@@ -125,7 +125,7 @@ namespace ValvoRa
 			{
 				if (attrPos == -1) return false;
 
-				return (((*((Byte*)(pScreen + attrPos) + 1) & 2) >> 1) != 0);
+				return (((pScreen[attrPos].attrFlags & 2) >> 1) != 0);
 			}
 		}
 

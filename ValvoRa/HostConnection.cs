@@ -558,7 +558,7 @@ namespace ValvoRa
         /// returned from the host (hllapiaccess = reject/normal) indicates success, any value more than this in the returned
         /// variables indicate an exception has noccured and will indicate the presence of multiple active host operations for a single APPLET instance.
         /// </summary>
-        public unsafe int hllapiCallTimeout { get { if (Module.pSIA == null) { throw new SCException("HostConnection.get_hllapiCallTimeout: Service was not available at startup"); } return *(int*)((byte*)Module.pSIA + 62 + 4 + 6); } set { if (Module.pSIA == null) { throw new SCException("HostConnection.set_hllapiCallTimeout: Service was not available at startup"); } *(int*)((byte*)Module.pSIA + 62 + 4 + 6) = value; } }
+        public unsafe int hllapiCallTimeout { get { if (Module.pSIA == null) { throw new SCException("HostConnection.get_hllapiCallTimeout: Service was not available at startup"); } return Module.pSIA->hllapiCallTimeout; } set { if (Module.pSIA == null) { throw new SCException("HostConnection.set_hllapiCallTimeout: Service was not available at startup"); } Module.pSIA->hllapiCallTimeout = value; } }
 
         /// <summary>
         /// Set in the constructor from viewer-only mode.

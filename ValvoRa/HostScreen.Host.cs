@@ -23,7 +23,7 @@ namespace ValvoRa
 			screenTop = pScreen + pWHContext->pSession->nRows * pWHContext->pSession->nCols;
 
 			// The walk starts at the first field attribute; an unformatted screen is one field
-			for (nextField = pScreen; nextField < screenTop && (*((Byte*)nextField + 1) & 1) == 0; nextField++)
+			for (nextField = pScreen; nextField < screenTop && (nextField->attrFlags & 1) == 0; nextField++)
 				;
 			if (nextField == screenTop)
 				nextField = screenTop - 1;

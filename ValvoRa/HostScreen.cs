@@ -141,7 +141,7 @@ namespace ValvoRa
 				// Bypass the data up to the next field attribute
 
 				if (nextField < screenTop)
-					while ((*((Byte*)nextField + 1) & 1) == 0)
+					while ((nextField->attrFlags & 1) == 0)
 					{
 						nextField = nextField + 1;
 						// j counts the data cells skipped and is passed on as the field's length.

@@ -56,13 +56,13 @@ namespace ValvoRa
 
 					while (len-- != 0)
 					{
-						cb = *(Byte*)s;
+						cb = s->ch;
 						if (cb != fillchar)
 							// if not fill, copy it
 						{
 							// Bit 0 of the second byte marks a field attribute cell, which never
 							// shows as text.
-							if ((Byte)(*((Byte*)s + 1) & 1) != 0)	// field attr byte ?
+							if ((s->attrFlags & 1) != 0)	// field attr byte ?
 								*pNet = (sbyte)Module.unknownChar;
 							else if (cb == 0)
 								*pNet = (sbyte)' ';
@@ -87,12 +87,12 @@ namespace ValvoRa
 				{
 					while (len-- != 0)
 					{
-						if ((Byte)(*((Byte*)s + 1) & 1) != 0)
+						if ((s->attrFlags & 1) != 0)
 							// field attr byte becomes the unknown char
 							*pNet = (sbyte)Module.unknownChar;
 						else
 						{
-							cb = *(Byte*)s;
+							cb = s->ch;
 							if (cb == 0)	// null becomes blank
 								*pNet = (sbyte)' ';
 							else
@@ -115,11 +115,11 @@ namespace ValvoRa
 
 						while (vWrap-- != 0)
 						{
-							cb = *(Byte*)s;
+							cb = s->ch;
 							if (cb != fillchar)
 								// if non-pad, copy
 							{
-								if ((Byte)(*((Byte*)s + 1) & 1) != 0)
+								if ((s->attrFlags & 1) != 0)
 									// if field attr byte, sub for unknown
 									*pNet = (sbyte)Module.unknownChar;
 								else if (cb == 0)
@@ -145,12 +145,12 @@ namespace ValvoRa
 					{
 						while (vWrap-- != 0)
 						{
-							if ((Byte)(*((Byte*)s + 1) & 1) != 0)
+							if ((s->attrFlags & 1) != 0)
 								// field attr byte becomes the unknown char
 								*pNet = (sbyte)Module.unknownChar;
 							else
 							{
-								cb = *(Byte*)s;
+								cb = s->ch;
 								if (cb == 0)	// null becomes blank
 									*pNet = (sbyte)' ';
 								else
@@ -185,7 +185,7 @@ namespace ValvoRa
 			{
 				// Bit 7 of the attribute's second byte set means writable; the value is inverted,
 				// so a clear bit reads as read only.
-				return ((~(*((Byte*)(pScreen + pos - 1) + 1) >> 7)) & 1) != 0;
+				return ((~(pScreen[pos - 1].attrFlags >> 7)) & 1) != 0;
 			}
 		}
 
@@ -278,7 +278,7 @@ namespace ValvoRa
 			_SCNCHAR* s = pScreen + pos + offset;
 			if (fWraps != 0 && s >= pScreen + screenSize)
 				s -= screenSize;
-			*data = (sbyte)*(Byte*)s;
+			*data = (sbyte)s->ch;
 			// data must have room for two bytes: the character and the terminator.
 			data[1] = 0;
 		}

@@ -15,8 +15,8 @@ namespace ValvoRa
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				// Access flags at byte 20: bit 0 is read, bit 1 is write, bit 2 is right adjust.
-				return ((*(int*)((Byte*)psmField + 20) & 1) != 0);
+				// Access flags: bit 0 is read, bit 1 is write, bit 2 is right adjust.
+				return ((psmField->flags & 1) != 0);
 			}
 		}
 
@@ -27,7 +27,7 @@ namespace ValvoRa
 			get
 			{
 				// The stored row and column are zero based; 1 is added, so a stored 0 reads as 1.
-				return (*(int*)((Byte*)psmField + 8) + 1);
+				return (psmField->row + 1);
 			}
 		}
 
@@ -37,7 +37,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				return (*(int*)((Byte*)psmField + 12) + 1);
+				return (psmField->column + 1);
 			}
 		}
 
@@ -48,7 +48,7 @@ namespace ValvoRa
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return ((*(int*)((Byte*)psmField + 20) >> 1 & 1) != 0);
+				return ((psmField->flags >> 1 & 1) != 0);
 			}
 		}
 
@@ -58,7 +58,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				return *(int*)((Byte*)psmField + 16);
+				return psmField->length;
 			}
 		}
 
@@ -72,8 +72,8 @@ namespace ValvoRa
 
 				unsafe
 				{
-					// The name is read in place at byte 28 as a null-terminated ANSI string.
-					fieldName = new IntPtr((void*)((Byte*)psmField + 28));
+					// The name is read in place as a null-terminated ANSI string.
+					fieldName = new IntPtr(psmField->name);
 				}
 				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(fieldName);
 			}
@@ -84,7 +84,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				return *(int*)((Byte*)psmField + 4);
+				return psmField->index;
 			}
 		}
 
@@ -95,7 +95,7 @@ namespace ValvoRa
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return ((*(int*)((Byte*)psmField + 20) >> 2 & 1) != 0);
+				return ((psmField->flags >> 2 & 1) != 0);
 			}
 		}
 

@@ -14,7 +14,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				return *(int*)((Byte*)psMap + 16);
+				return psMap->fieldCount;
 			}
 		}
 
@@ -25,8 +25,8 @@ namespace ValvoRa
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				// Any nonzero value at byte 24 counts as multi-row.
-				return (*(int*)((Byte*)psMap + 24) != 0);
+				// Any nonzero value counts as multi-row.
+				return (psMap->multiRow != 0);
 			}
 		}
 
@@ -36,11 +36,11 @@ namespace ValvoRa
 		{
 			get
 			{
-				return *(int*)((Byte*)psMap + 28);
+				return psMap->numRows;
 			}
 			set
 			{
-				*(int*)((Byte*)psMap + 28) = value;
+				psMap->numRows = value;
 			}
 		}
 
@@ -50,11 +50,11 @@ namespace ValvoRa
 		{
 			get
 			{
-				return *(int*)((Byte*)psMap + 32);
+				return psMap->rowHeight;
 			}
 			set
 			{
-				*(int*)((Byte*)psMap + 32) = value;
+				psMap->rowHeight = value;
 			}
 		}
 
@@ -68,7 +68,7 @@ namespace ValvoRa
 
 				unsafe
 				{
-					mapName = new IntPtr((void*)((Byte*)psMap + 36));
+					mapName = new IntPtr(psMap->name);
 				}
 				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(mapName);
 			}
