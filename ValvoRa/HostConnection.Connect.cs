@@ -67,7 +67,7 @@ namespace ValvoRa
         public unsafe bool connected
         {
             [return: MarshalAs(UnmanagedType.U1)]
-            get { return pWHContext != (_WHCONTEXT*)0; }
+            get { return pWHContext != null; }
         }
 
         /// <summary>
@@ -114,7 +114,7 @@ namespace ValvoRa
             ctl.nPort = MySessionPort;
             ctl.fNewSession = newSessionOption ? 1 : 0;
 
-            if (pCaller == (_CALLER*)0)
+            if (pCaller == null)
                 pCaller = (_CALLER*)Module.malloc((uint)sizeof(_CALLER));
             while ((rc = Module.LinkCaller(&ctl, pCaller)) != 0 && tries++ < MyConnectRetries)
                 Thread.Sleep(MyConnectRetryDelay);
@@ -146,7 +146,7 @@ namespace ValvoRa
                 throw new SCException("HostConnection.disconnect: unknown disconnect mode " + how);
             pCaller->nUnlink = unlink;
             int rc = Module.UnlinkCaller(pCaller);
-            pWHContext = (_WHCONTEXT*)0;
+            pWHContext = null;
             if (rc != 0)
                 HLLExcept("disconnect", (ushort)rc);
         }
@@ -170,9 +170,9 @@ namespace ValvoRa
         {
             if (connected)
                 disconnect("release");
-            if (pCaller != (_CALLER*)0)
+            if (pCaller != null)
                 Module.free(pCaller);
-            pCaller = (_CALLER*)0;
+            pCaller = null;
         }
 
         // strncpy leaves a long text unterminated: the struct starts zeroed and one byte is kept

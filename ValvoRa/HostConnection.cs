@@ -45,12 +45,12 @@ namespace ValvoRa
             // The native log call takes ANSI C strings, so both arguments are copied to unmanaged
             // memory. Each copy must be freed after the call, or every log line leaks two buffers.
             IntPtr categoryString = Marshal.StringToHGlobalAnsi(category);
-            sbyte* category_utf8 = (sbyte*)categoryString.ToPointer();
+            sbyte* categoryAnsi = (sbyte*)categoryString.ToPointer();
             IntPtr textString = Marshal.StringToHGlobalAnsi(text);
-            sbyte* text_utf8 = (sbyte*)textString.ToPointer();
+            sbyte* textAnsi = (sbyte*)textString.ToPointer();
             // Both buffers stay valid until this call returns, because they are freed only on the
             // lines below.
-            Module.ErrorLog(category_utf8, text_utf8);
+            Module.ErrorLog(categoryAnsi, textAnsi);
             // The buffers are released in reverse order of allocation. If ErrorLog throws, neither
             // is freed, because there is no try/finally.
             Marshal.FreeHGlobal(textString);
@@ -297,7 +297,7 @@ namespace ValvoRa
 
             // A null context marks the object as not yet attached. SetContextEAB and the
             // traceActive setter check for it before writing through the pointer.
-            pWHContext = (_WHCONTEXT*)0;
+            pWHContext = null;
 
             // The module-wide trace flag is refreshed from the shared block on every construction.
             // All instances therefore see the value set by the most recent one.
@@ -356,7 +356,7 @@ namespace ValvoRa
             // index receives the pool count from the shared block. i walks the fixed-size pool
             // entries.
             int i, index = 0;
-            _POOL* pPool = (_POOL*)0;     // Main Array pointer -- set to null (C++ code at 0)
+            _POOL* pPool = null;     // Main Array pointer
 
 
             // Rejected before any unmanaged allocation, so this early exit leaks nothing.
@@ -373,7 +373,7 @@ namespace ValvoRa
 
             IntPtr poolString = Marshal.StringToHGlobalAnsi(poolName);
             // The ANSI copy of the name is used for byte-wise strcmp against the native names.
-            sbyte* pool_utf8 = (sbyte*)poolString.ToPointer();
+            sbyte* poolAnsi = (sbyte*)poolString.ToPointer();
 
             // find pool in APPLETINIT block
             index = Module.pSIA->nPools;
@@ -382,7 +382,7 @@ namespace ValvoRa
             sbyte* _poolname = (sbyte*)((byte*)Module.pSIA + 754);
             for (i = 0; i < index; i++)
             {
-                if (Module.strcmp(_poolname, pool_utf8) == 0)
+                if (Module.strcmp(_poolname, poolAnsi) == 0)
                 {
                     // The entry address comes from the matching index at the 48-byte stride. For
                     // example, i = 2 gives base + 732 + 96 = base + 828.
@@ -399,7 +399,7 @@ namespace ValvoRa
             // receives a null pointer.
             if (pPool == null)
             {
-                var myerr = "HostConnection:" + from + ": pool name " + '\u0022' + poolName + '\u0022' + " not defined - property unavailable for access";
+                var myerr = "HostConnection:" + from + ": pool name \"" + poolName + "\" not defined - property unavailable for access";
                 throw new SCException(myerr);
             }
 
@@ -456,7 +456,7 @@ namespace ValvoRa
         {
             // This does nothing until a context is attached. The flag is copied from EABActive
             // only at the moment of the call.
-            if (pWHContext != (_WHCONTEXT*)0)
+            if (pWHContext != null)
             {
                 if (EABActive == false)
                 {
@@ -479,7 +479,7 @@ namespace ValvoRa
         /// <summary>
         /// The unknownChar property hold a single-character substitute for unknown characters - in the range 00 - FF.
         /// </summary>
-        public unsafe string unknownChar { set { IntPtr aChar = Marshal.StringToHGlobalAnsi(value); sbyte* aCh_utf8 = (sbyte*)aChar.ToPointer(); Module.unknownChar = _unknownChar = *aCh_utf8; Marshal.FreeHGlobal(aChar); } }
+        public unsafe string unknownChar { set { IntPtr aChar = Marshal.StringToHGlobalAnsi(value); sbyte* charAnsi = (sbyte*)aChar.ToPointer(); Module.unknownChar = _unknownChar = *charAnsi; Marshal.FreeHGlobal(aChar); } }
 
         /// <summary>
         /// The traceActive property to set or get the detail tracing for a session. This
@@ -494,7 +494,7 @@ namespace ValvoRa
             [return: MarshalAs(UnmanagedType.U1)]
             get { return fHLTracing; }
             [param: MarshalAs(UnmanagedType.U1)]
-            set { fHLTracing = value; if (fHLTracing) Module.InitTrace(); if (pWHContext != (_WHCONTEXT*)0) pWHContext->bTrace = fHLTracing ? 1 : 0; }
+            set { fHLTracing = value; if (fHLTracing) Module.InitTrace(); if (pWHContext != null) pWHContext->bTrace = fHLTracing ? 1 : 0; }
         }
         internal bool fHLTracing;
 

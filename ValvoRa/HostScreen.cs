@@ -261,8 +261,6 @@ namespace ValvoRa
 
 			int[] res = new int[1];
 
-			// A new int array is already zero filled, so Initialize makes no difference here.
-			res.Initialize();
 			res[0] = screenID;
 
 			return waitForScreen(res, timeOut, null);

@@ -43,9 +43,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				IntPtr rDotnet = WaitHandle.InvalidHandle;
-
-				return rDotnet;
+				return WaitHandle.InvalidHandle;
 			}
 		}
 	}

@@ -32,40 +32,37 @@ namespace ValvoRa
         /// </summary>
         public unsafe ScreenDef getScreenDef(string name)
         {
-            sbyte* utf8_name;
+            sbyte* ansiName;
             ScreenDef sd;
             _SCN* p;
             int appid;
-            sbyte* name1;
 
             // The name is copied to unmanaged memory so that it can be split in place, without
             // touching the managed string.
             IntPtr temp = Marshal.StringToHGlobalAnsi(name);
-            utf8_name = (sbyte*)temp.ToPointer();
+            ansiName = (sbyte*)temp.ToPointer();
 
             sbyte* pc;
 
             // Only the first ':' splits the name. Anything after it, including further colons, is
             // treated as the application.
-            pc = Module.strchr(utf8_name, ':');
-            if (pc != (sbyte*)0)
+            pc = Module.strchr(ansiName, ':');
+            if (pc != null)
             {
-                *pc = (sbyte)0;
+                *pc = 0;
                 // The NUL written at the colon ends the screen name. The application starts just
                 // after it, so "MENU1:3" gives screen "MENU1" and app "3".
-                name1 = utf8_name;
                 // The text after the colon is resolved by GetAppID, not parsed as a number here.
                 appid = Module.GetAppID(pc + 1);
             }
             else
             {
-                name1 = utf8_name;
                 // Without a colon, the whole string is the screen name and the default application
                 // group 0 is used.
                 appid = 0;
             }
-            p = Module.FindScreen(null, name1, appid);
-            // The buffer is freed only after FindScreen, because name1 points into it.
+            p = Module.FindScreen(null, ansiName, appid);
+            // The buffer is freed only after FindScreen, because ansiName points into it.
             Marshal.FreeHGlobal(temp);
             // A screen that is not found returns null and raises no exception.
             if (p != null)
