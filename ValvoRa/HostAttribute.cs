@@ -104,15 +104,9 @@ namespace ValvoRa
 		{
 			get
 			{
-				IntPtr cs;
-
-				unsafe
-				{
-					// Reads a fixed area of the shared return buffer, so every HostAttribute on
-					// the connection returns the same name.
-					cs = new IntPtr((void*)(pWHContext->pNetReturnBuffer + 31612));
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(cs);
+				// Reads a fixed area of the shared return buffer, so every HostAttribute on
+				// the connection returns the same name.
+				return Marshal.PtrToStringAnsi(new IntPtr(pWHContext->pNetReturnBuffer + 31612));
 			}
 		}
 
@@ -162,12 +156,7 @@ namespace ValvoRa
 		// An HLL Error occured during a method call.  Format the error text.
 		internal unsafe string HLLError(string when, UInt16 rc)
 		{
-			IntPtr bPtr;
-
-			unsafe
-			{
-				bPtr = new IntPtr(Module.GetHLRCText(rc));
-			}
+			IntPtr bPtr = new IntPtr(Module.GetHLRCText(rc));
 			return ("Screen Integration Error during HostAttribute." +
 				when + " (" +
 				System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bPtr) + ")");

@@ -212,16 +212,9 @@ namespace ValvoRa
 
 		public unsafe string getScreenName()
 		{
-			_SCN *pScn;
-			IntPtr	name;
+			_SCN *pScn = Module.getCurrentScn(pWHContext);
 
-			unsafe
-			{
-				pScn = Module.getCurrentScn(pWHContext);
-
-				name = new IntPtr(pScn->description);
-			}
-			return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(name);
+			return Marshal.PtrToStringAnsi(new IntPtr(pScn->description));
 		}
 
 		// Return the screen ID of the current screen
@@ -477,13 +470,8 @@ namespace ValvoRa
 
 		private unsafe string HLLError(string when, UInt16 rc)
 		{
-			IntPtr bPtr;
-
-			unsafe
-			{
-				// The text for rc comes from the native side and is appended in parentheses.
-				bPtr = new IntPtr(Module.GetHLRCText(rc));
-			}
+			// The text for rc comes from the native side and is appended in parentheses.
+			IntPtr bPtr = new IntPtr(Module.GetHLRCText(rc));
 			return ("Screen Integration Error during HostScreen." +
 				when + " (" +
 				System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bPtr) + ")");

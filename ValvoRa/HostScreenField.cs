@@ -166,12 +166,7 @@ namespace ValvoRa
 				// add a NULL to end string
 				*pNet = 0;
 
-				IntPtr str;
-				unsafe
-				{
-					str = new IntPtr(pWHContext->pNetReturnBuffer + 26928);
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(str);
+				return Marshal.PtrToStringAnsi(new IntPtr(pWHContext->pNetReturnBuffer + 26928));
 			}
 		}
 
@@ -250,12 +245,7 @@ namespace ValvoRa
 
 		private unsafe string HLLError(string when, UInt16 rc)
 		{
-			IntPtr bPtr;
-
-			unsafe
-			{
-				bPtr = new IntPtr(Module.GetHLRCText(rc));
-			}
+			IntPtr bPtr = new IntPtr(Module.GetHLRCText(rc));
 			return ("Screen Integration Error during HostScreenField." +
 				when + " (" +
 				System.Runtime.InteropServices.Marshal.PtrToStringAnsi(bPtr) + ")");

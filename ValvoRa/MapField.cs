@@ -68,14 +68,8 @@ namespace ValvoRa
 		{
 			get
 			{
-				IntPtr fieldName;
-
-				unsafe
-				{
-					// The name is read in place as a null-terminated ANSI string.
-					fieldName = new IntPtr(psmField->name);
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(fieldName);
+				// The name is read in place as a null-terminated ANSI string.
+				return Marshal.PtrToStringAnsi(new IntPtr(psmField->name));
 			}
 		}
 

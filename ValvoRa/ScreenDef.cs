@@ -8,13 +8,7 @@ namespace ValvoRa {
 		// Short name of the current screen, can have embedded blanks
 		public unsafe string name {
 			get {
-				IntPtr shortName;
-
-				unsafe
-				{
-					shortName = new IntPtr(pScn->name);
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(shortName);
+				return Marshal.PtrToStringAnsi(new IntPtr(pScn->name));
 			}
 		}
 
@@ -22,13 +16,7 @@ namespace ValvoRa {
 		// embedded blanks
 		public unsafe string fullName {
 			get {
-				IntPtr fulln;
-
-				unsafe
-				{
-					fulln = new IntPtr(pScn->description);
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(fulln);
+				return Marshal.PtrToStringAnsi(new IntPtr(pScn->description));
 			}
 		}
 

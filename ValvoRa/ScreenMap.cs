@@ -64,13 +64,7 @@ namespace ValvoRa
 		{
 			get
 			{
-				IntPtr mapName;
-
-				unsafe
-				{
-					mapName = new IntPtr(psMap->name);
-				}
-				return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(mapName);
+				return Marshal.PtrToStringAnsi(new IntPtr(psMap->name));
 			}
 		}
 
